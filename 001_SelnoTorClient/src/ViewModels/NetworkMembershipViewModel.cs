@@ -1,0 +1,29 @@
+using CommunityToolkit.Mvvm.ComponentModel;
+
+namespace SelnoTor.Client.ViewModels;
+
+public sealed partial class NetworkMembershipViewModel : ObservableObject
+{
+    [ObservableProperty]
+    private string _name = "";
+
+    [ObservableProperty]
+    private string _slug = "";
+
+    [ObservableProperty]
+    private string _role = "";
+
+    [ObservableProperty]
+    private string _type = "";
+
+    [ObservableProperty]
+    private string _status = "";
+
+    /// <summary>
+    /// Case-insensitive match, so any other or empty role gives false. Changing Role raises no
+    /// change notice for this property.
+    /// </summary>
+    public bool CanGenerateInvite =>
+        string.Equals(Role, "owner", System.StringComparison.OrdinalIgnoreCase) ||
+        string.Equals(Role, "admin", System.StringComparison.OrdinalIgnoreCase);
+}
