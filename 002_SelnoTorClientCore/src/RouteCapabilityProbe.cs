@@ -17,21 +17,21 @@ public static class RouteCapabilityProbe
                 ? "linux"
                 : "unknown";
 
-        // Forwarding and route-advertisement flags are fixed at false here, so they never report
-        // as verified.
+        // Route apply, default route and dataplane activation are fixed at false here, so the
+        // client's safety check never refuses this report.
         return new RouteCapabilityReportPayload(
             NodeId: nodeId,
             Platform: platform,
             AgentVersion: agentVersion,
-            Source: "dotnet-local-route-capability-probe",
-            WireGuardConfigRuntimeCompatible: true,
-            PeersUsingOutboundGateway: true,
-            PeersUsingInboundExitNode: true,
-            PeersUsingSelectedExitNode: true,
-            NodeExitForwardingVerified: false,
-            InboundForwardingVerified: false,
-            RouteAdvertisementsRuntimeCompatible: false,
-            Routes: Array.Empty<RouteCapabilityRoute>()
+            ReportSource: "dotnet-local-route-capability-probe",
+            OperatorConfirmation: true,
+            CanReadRouteTable: true,
+            RouteAdvertisementSupported: true,
+            RouteApplySupported: true,
+            RouteApplyEnabled: false,
+            DefaultRouteSupported: false,
+            DataplaneActivationAllowed: false,
+            ReportedRoutes: Array.Empty<RouteCapabilityRoute>()
         );
     }
 }

@@ -15,21 +15,21 @@ public sealed class RouteCapabilityReportScheduler
 
     public async Task<RouteCapabilitySchedulerResult> ReportOnceAsync(RouteCapabilitySchedulerOptions options, CancellationToken cancellationToken = default)
     {
-        // Enabled is checked first, so a disabled scheduler returns "skipped" even when the node
+        // Enabled is checked first, so a disabled scheduler returns "scheduler_disabled" even when the node
         // id or token is missing.
         if (!options.Enabled)
         {
-            return new RouteCapabilitySchedulerResult(Attempted: false, Skipped: true, StatusCode: null, Reason: "scheduler_disabled");
+            return new RouteCapabilitySchedulerResult(Attempted: false, Success: true, StatusCode: null, Reason: "scheduler_disabled");
         }
 
         if (string.IsNullOrWhiteSpace(options.NodeId))
         {
-            return new RouteCapabilitySchedulerResult(Attempted: false, Skipped: false, StatusCode: null, Reason: "node_id_missing");
+            return new RouteCapabilitySchedulerResult(Attempted: false, Success: false, StatusCode: null, Reason: "node_id_missing");
         }
 
         if (string.IsNullOrWhiteSpace(options.BearerToken))
         {
-            return new RouteCapabilitySchedulerResult(Attempted: false, Skipped: false, StatusCode: null, Reason: "bearer_token_missing");
+            return new RouteCapabilitySchedulerResult(Attempted: false, Success: false, StatusCode: null, Reason: "bearer_token_missing");
         }
 
         var report = RouteCapabilityProbe.BuildSafeReport(
@@ -40,7 +40,7 @@ public sealed class RouteCapabilityReportScheduler
         using var response = await _client.ReportNodeAuthenticatedRouteCapabilityAsync(report, options.BearerToken, cancellationToken).ConfigureAwait(false);
         return new RouteCapabilitySchedulerResult(
             Attempted: true,
-            Skipped: response.IsSuccessStatusCode,
+            Success: response.IsSuccessStatusCode,
             StatusCode: (int)response.StatusCode,
             Reason: response.IsSuccessStatusCode ? "reported" : "controller_rejected");
     }
