@@ -346,6 +346,8 @@ public sealed class NetworkDetailViewModel : INotifyPropertyChanged
                 GetInt(item, "used_count", 0),
                 GetInt(item, "max_uses", 0)));
         }
+
+        ActiveInviteCount = Invites.Count(i => i.State == "active");
     }
 
     private static void EnsureNoForbiddenTokenMarkers(string json, string context)
@@ -459,7 +461,7 @@ public sealed class NetworkDetailViewModel : INotifyPropertyChanged
         return days == 1 ? "In 1 day" : $"In {days} days";
     }
 
-    private static string GetString(JsonElement item, string property, string fallback)
+    internal static string GetString(JsonElement item, string property, string fallback)
     {
         // Null or absent gives the fallback. Non-string values come back as their JSON text, for
         // example 42 becomes "42".

@@ -26,4 +26,14 @@ public sealed partial class NetworkMembershipViewModel : ObservableObject
     public bool CanGenerateInvite =>
         string.Equals(Role, "owner", System.StringComparison.OrdinalIgnoreCase) ||
         string.Equals(Role, "admin", System.StringComparison.OrdinalIgnoreCase);
+
+    public string DisplayName => string.IsNullOrWhiteSpace(Name) ? Slug : Name;
+
+    public string Detail => string.IsNullOrWhiteSpace(Type) ? Slug : $"{Slug} · {Type}";
+
+    public string StatusPrefix => "Status";
+
+    public string StatusText => Status;
+
+    public string StatusSuffix => Role;
 }

@@ -1,4 +1,5 @@
 using Avalonia.Controls;
+using Avalonia.Controls.Templates;
 using Avalonia.Input;
 using Avalonia.Markup.Xaml;
 using Avalonia.Interactivity;
@@ -11,6 +12,7 @@ public partial class MainWindow : Window
     public MainWindow()
     {
         InitializeComponent();
+        NetworksList.ItemTemplate = new FuncDataTemplate<NetworkMembershipViewModel>((_, _) => BuildNetworkRow());
 
         Opened += async (_, _) =>
         {
