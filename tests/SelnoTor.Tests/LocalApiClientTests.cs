@@ -20,7 +20,8 @@ public class LocalApiClientTests
         Assert.True(diagnostics.GetProperty("networks_known").GetInt32() >= 3);
         Assert.True(diagnostics.GetProperty("requests_served").GetInt32() >= 1);
         var entries = Json(await _api.GetLogsAsync()).GetProperty("entries").EnumerateArray().Select(e => e.GetString()!).ToList();
-        Assert.EndsWith("GET /local/diagnostics 200", entries[^1]);
+        Assert.True(entries.FindLastIndex(e => e.EndsWith("GET /local/status 200"))
+                    < entries.FindLastIndex(e => e.EndsWith("GET /local/diagnostics 200")));
     }
 
     [Fact]
