@@ -106,9 +106,13 @@ public class NetworkDetailTests
     {
         var detail = await OwnedNetworkAsync();
         await _api.CreateInviteAsync(detail.NetworkSlug, 15);
+        var changed = new List<string?>();
+        detail.PropertyChanged += (_, e) => changed.Add(e.PropertyName);
 
         await detail.RefreshInvitesAsync();
         Assert.Single(detail.Invites);
+        Assert.Equal(1, detail.ActiveInviteCount);
+        Assert.Contains(nameof(detail.ActiveInviteCount), changed);
         Assert.Equal("Invite history refreshed.", detail.InviteActionMessage);
 
         await detail.RevokeInviteAsync(detail.Invites[0]);

@@ -114,6 +114,7 @@ public sealed class NetworkDetailViewModel : INotifyPropertyChanged
         await LoadInvitesAsync(cancellationToken);
         InviteActionMessage = "Invite history refreshed.";
         OnPropertyChanged(nameof(InviteActionMessage));
+        OnPropertyChanged(nameof(ActiveInviteCount));
     }
 
         /// <summary>
