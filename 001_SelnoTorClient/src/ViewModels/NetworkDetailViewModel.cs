@@ -114,7 +114,6 @@ public sealed class NetworkDetailViewModel : INotifyPropertyChanged
         await LoadInvitesAsync(cancellationToken);
         InviteActionMessage = "Invite history refreshed.";
         OnPropertyChanged(nameof(InviteActionMessage));
-        OnPropertyChanged(nameof(ActiveInviteCount));
     }
 
         /// <summary>
@@ -349,6 +348,7 @@ public sealed class NetworkDetailViewModel : INotifyPropertyChanged
         }
 
         ActiveInviteCount = Invites.Count(i => i.State == "active");
+        OnPropertyChanged(nameof(ActiveInviteCount));
     }
 
     private static void EnsureNoForbiddenTokenMarkers(string json, string context)
