@@ -75,17 +75,17 @@ public sealed class LocalRouteCapabilityClient
     {
         if (payload.RouteApplyEnabled)
         {
-            throw new InvalidOperationException("Route apply is disabled for C166-P1G.");
+            throw new InvalidOperationException("Route apply is disabled.");
         }
 
         if (payload.DefaultRouteSupported)
         {
-            throw new InvalidOperationException("Default route support is disabled for C166-P1G.");
+            throw new InvalidOperationException("Default route support is disabled.");
         }
 
         if (payload.DataplaneActivationAllowed)
         {
-            throw new InvalidOperationException("Dataplane activation is disabled for C166-P1G.");
+            throw new InvalidOperationException("Dataplane activation is disabled.");
         }
     }
 }
