@@ -78,12 +78,12 @@ public sealed class LocalApiException : Exception
 
                     if (!string.IsNullOrWhiteSpace(message))
                     {
-                        return message ?? "";
+                        return message;
                     }
 
                     if (!string.IsNullOrWhiteSpace(code))
                     {
-                        return code ?? "";
+                        return code;
                     }
                 }
             }

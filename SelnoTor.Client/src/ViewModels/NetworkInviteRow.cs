@@ -20,7 +20,7 @@ public sealed record NetworkInviteRow(
     /// Any state other than active, compared case-insensitively, counts as archived.
     /// </summary>
     public bool IsArchived =>
-        !string.Equals(State, "active", System.StringComparison.OrdinalIgnoreCase);
+        !string.Equals(State, "active", StringComparison.OrdinalIgnoreCase);
 
     public string Usage
     {

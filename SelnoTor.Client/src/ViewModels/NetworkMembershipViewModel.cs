@@ -24,8 +24,8 @@ public sealed partial class NetworkMembershipViewModel : ObservableObject
     /// change notice for this property.
     /// </summary>
     public bool CanGenerateInvite =>
-        string.Equals(Role, "owner", System.StringComparison.OrdinalIgnoreCase) ||
-        string.Equals(Role, "admin", System.StringComparison.OrdinalIgnoreCase);
+        string.Equals(Role, "owner", StringComparison.OrdinalIgnoreCase) ||
+        string.Equals(Role, "admin", StringComparison.OrdinalIgnoreCase);
 
     public string DisplayName => string.IsNullOrWhiteSpace(Name) ? Slug : Name;
 
