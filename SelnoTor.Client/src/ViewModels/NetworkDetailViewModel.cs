@@ -116,20 +116,20 @@ public sealed class NetworkDetailViewModel : INotifyPropertyChanged
         OnPropertyChanged(nameof(InviteActionMessage));
     }
 
-        /// <summary>
-        /// Reloads the history but leaves InviteActionMessage as it is.
-        /// </summary>
-        public async Task RefreshInvitesSilentAsync(CancellationToken cancellationToken = default)
-        {
-            await LoadInvitesAsync(cancellationToken);
-            OnPropertyChanged(nameof(ActiveInviteCount));
-        }
+    /// <summary>
+    /// Reloads the history but leaves InviteActionMessage as it is.
+    /// </summary>
+    public async Task RefreshInvitesSilentAsync(CancellationToken cancellationToken = default)
+    {
+        await LoadInvitesAsync(cancellationToken);
+        OnPropertyChanged(nameof(ActiveInviteCount));
+    }
 
-        /// <summary>
-        /// ttlMinutes goes to the server unchecked. Errors propagate to the caller after the
-        /// finally block raises its notifications.
-        /// </summary>
-        public async Task CreateInviteAsync(int ttlMinutes = 15, CancellationToken cancellationToken = default)
+    /// <summary>
+    /// ttlMinutes goes to the server unchecked. Errors propagate to the caller after the
+    /// finally block raises its notifications.
+    /// </summary>
+    public async Task CreateInviteAsync(int ttlMinutes = 15, CancellationToken cancellationToken = default)
     {
         if (!CanManageInvites)
         {
@@ -255,7 +255,7 @@ public sealed class NetworkDetailViewModel : INotifyPropertyChanged
         }
 
         var inviteIds = selected.Select(i => i.InviteId).ToList();
-        
+
         IsInviteActionBusy = true;
         // This count is what was sent. The server's revoked and skipped counts may differ from it.
         InviteActionMessage = $"Revoking {selected.Count} invite(s)...";
